@@ -3,13 +3,10 @@ using Telmeria.Sysatia.Interface;
 using Telmeria.Sysatia.Sync.Library.Interface;
 using Telmeria.Sysatia.Sync.Miscellaneous;
 using Telmeria.Sysatia.Sync.Option;
-using Telmeria.Sysatia.Sync.Properties;
-using Telmeria.Sysatia.Sync.SmartSynchro;
 using System;
 using System.Linq;
 using System.Timers;
 using Telmeria.Utility;
-using Telmeria.Sysatia.Sync.Library.Core;
 
 namespace Telmeria.Sysatia.Sync
 {

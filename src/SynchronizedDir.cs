@@ -10,9 +10,7 @@ using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
 using Telmeria.Sysatia.Sync.Miscellaneous;
 using Telmeria.Sysatia.Sync.Database;
 using Telmeria.Sysatia.Interface.Exceptions;
-using Telmeria.Sysatia.Sync.SmartSynchro.Indexation;
 using System.Globalization;
-using Telmeria.Sysatia.Interface.Auth;
 using Telmeria.Sysatia.Sync.Option;
 using System.Threading;
 

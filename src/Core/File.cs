@@ -183,6 +183,22 @@ namespace Telmeria.Sysatia.Sync
 			get { return this.GetFullPath(); }
 		}
 
+		/// <summary>
+		/// Copy the columns and the container of another file; its id only when withId.
+		/// </summary>
+		public void CopyFrom(File other, bool withId)
+		{
+			if (withId)
+				Id = other.Id;
+			Container = other.Container;
+			RelativePath = other.RelativePath;
+			LastModifiedDate = other.LastModifiedDate;
+			LastUploadDate = other.LastUploadDate;
+			Size = other.Size;
+			Hash = other.Hash;
+			Folder = other.Folder;
+		}
+
 		public bool NeedsUpdate(FileInfo info)
 		{
 			double delta = info.LastWriteTimeUtc.Subtract(LastModifiedDate).TotalSeconds;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Telmeria.Sysatia.Sync.Library.Interface.Cloud;
 using System.Text.RegularExpressions;
 using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
 using Telmeria.Sysatia.Interface;

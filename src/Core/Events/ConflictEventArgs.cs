@@ -14,7 +14,7 @@ namespace Telmeria.Sysatia.Sync
 			TooLongName,
 		}
 
-		public ConflictEventArgs(ConflictKind kind, IStorableObject first, IStorableObject second)
+		public ConflictEventArgs(ConflictKind kind, IStorableObject first, IStorableObject second = null)
 		{
 			Kind = kind;
 			First = first;

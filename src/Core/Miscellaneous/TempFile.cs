@@ -2,6 +2,8 @@ using System;
 using System.IO;
 
 namespace Telmeria.Sysatia.Sync.Miscellaneous {
+   using File = System.IO.File;
+
    internal class TempFile : IDisposable {
       public readonly string FinalName;
       public readonly string TempName;

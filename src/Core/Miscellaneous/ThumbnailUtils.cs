@@ -4,6 +4,8 @@ using System.IO;
 using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
 
 namespace Telmeria.Sysatia.Sync.Miscellaneous {
+   using File = System.IO.File;
+
 #pragma warning disable
     internal class ThumbnailUtils {
       public const string THUMBNAIL_DIR = ".thumbnails.sysatia";

@@ -108,7 +108,7 @@ namespace Telmeria.Sysatia.Sync.AI
             WaitHandle[] wh = { _cancelToken.WaitHandle, _buffer.PendingChanges, _taskDoneEvent };
             while (WaitHandle.WaitAny(wh) != 0)
             {
-                if (Model.Instance.StateManager.CurrentState >= Model.eState.Synchronized)
+                if (Model.Instance.StateManager.CurrentState >= StateManager.State.Idle)
                 {
                     _prodConsMutex.Reset();
                     try

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Timers;
 using System.Threading;
-using Telmeria.Utility.Patterns;
 
 namespace Telmeria.Sysatia.Sync.AI
 {

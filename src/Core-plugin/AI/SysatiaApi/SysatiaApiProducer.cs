@@ -59,7 +59,7 @@ namespace Telmeria.Sysatia.Sync.AI
 
         public bool PushChanges(IEnumerable<Change> changes)
         {
-            if (Model.Instance.StateManager.CurrentState <= ApplicationState.Starting)
+            if (Model.Instance.StateManager.CurrentState <= StateManager.State.Connecting)
             {
                 return false;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Telmeria.Sysatia.Sync.Library.Interface;
+using Telmeria.Sysatia.Sync.Miscellaneous;
 using Telmeria.Sysatia.Interface;
 using Telmeria.Utility;
 using Telmeria.WS.SysatiaType;

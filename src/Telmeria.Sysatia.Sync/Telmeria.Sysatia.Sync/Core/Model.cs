@@ -258,7 +258,7 @@ namespace Telmeria.Sysatia.Sync
                 RaiseQuotaEvent(
                     this,
                     new QuotaEventArgs(
-                        (stats.Quota >= 0) ? QuotaEventArgs.AccountType.Paid : QuotaEventArgs.AccountType.Free,
+                        (stats.Quota >= 0) ? QuotaEventArgs.AccountType.Limited : QuotaEventArgs.AccountType.Unlimited,
                         Convert.ToDouble(stats.BytesUsed),
                         Convert.ToDouble(stats.Quota)));
             }
@@ -270,7 +270,7 @@ namespace Telmeria.Sysatia.Sync
 
         public bool ShowSynchronizedDir(bool showWhenAvailable = true)
         {
-            if (this.StateManager.CurrentState >= eState.NoWorkToDo)
+            if (this.StateManager.CurrentState >= StateManager.State.Paused)
             {
                 var sync = PathController.GetSynchronizedDirByName("default");
                 if (Directory.Exists(sync.LocalPath))
@@ -288,7 +288,7 @@ namespace Telmeria.Sysatia.Sync
             }
             else
             {
-                if (this.StateManager.CurrentState == eState.LoggedOut)
+                if (this.StateManager.CurrentState == StateManager.State.NotConnected)
                 {
                     RaiseConnectionRequested();
                 }
@@ -321,7 +321,7 @@ namespace Telmeria.Sysatia.Sync
             if (NewLogin)
             {
                 // Clean local db.
-                DBHandler.Clean<Telmeria.Sysatia.Sync.FileSystem.File>();
+                DBHandler.Clean<File>();
                 DBHandler.Clean<SynchronizedDir>();
             }
 
@@ -346,6 +346,7 @@ namespace Telmeria.Sysatia.Sync
 
             _hourlyTimer = new System.Timers.Timer(1000 * 60 * 60);
             _hourlyTimer.Elapsed += _hourlyTimer_Elapsed;
+            _hourlyTimer.Start();
 
             Publication = new Publication(CurrentAccount, default(TimeSpan?));
             Publication.Start();
@@ -369,7 +370,7 @@ namespace Telmeria.Sysatia.Sync
 
         void StateManager_StateChangedEvent(object sender, StateChangedEventArgs e)
         {
-            if (e.OldState > eState.NoWorkToDo && e.NewState <= eState.NoWorkToDo)
+            if (e.OldState > StateManager.State.Paused && e.NewState <= StateManager.State.Paused)
             {
                 AbortActivities();
             }

@@ -66,9 +66,9 @@ namespace Telmeria.Sysatia.Sync.AI {
 
     void StateManager_StateChangedEvent(object sender, StateChangedEventArgs e)
     {
-      if (e.OldState <= StateManager.State.InitializationAbort && e.NewState > StateManager.State.InitializationAbort) {
+      if (e.OldState <= StateManager.State.Paused && e.NewState > StateManager.State.Paused) {
         _stateChangedEvent.Set();
-      } else if (e.NewState == StateManager.State.Idle && e.OldState > StateManager.State.Initializing) {
+      } else if (e.NewState == StateManager.State.Idle && e.OldState > StateManager.State.Connecting) {
             _localCacheHelper.Clear();
       }
     }
@@ -121,11 +121,11 @@ namespace Telmeria.Sysatia.Sync.AI {
       string str = e.Message;
 
       if (e is PathTooLongException) {
-        str = Resources.Translations.INDEX_TOO_LONG;
+        str = Translations.INDEX_TOO_LONG;
       } else if (e is NotSupportedException || e is ArgumentException) {
-        str = Resources.Translations.INDEX_ILLEGAL_NAME;
+        str = Translations.INDEX_ILLEGAL_NAME;
       } else if (e is System.Security.SecurityException || e is UnauthorizedAccessException) {
-        str = Resources.Translations.INDEX_UNAUTHORIZED;
+        str = Translations.INDEX_UNAUTHORIZED;
       } else if (!(e is System.IO.IOException)) {
         ret = false;
       }
@@ -251,7 +251,7 @@ namespace Telmeria.Sysatia.Sync.AI {
         if (_cancelToken.IsCancellationRequested)
           return;
 
-        while (Model.Instance.StateManager.CurrentState <= StateManager.State.LowActive) {
+        while (Model.Instance.StateManager.CurrentState <= StateManager.State.Paused) {
           WaitHandle.WaitAny(new WaitHandle[] { _stateChangedEvent, _cancelToken.WaitHandle });
           if (_cancelToken.IsCancellationRequested)
             return;
@@ -318,7 +318,7 @@ namespace Telmeria.Sysatia.Sync.AI {
           }
           catch (UnauthorizedAccessException e) {
             Log.Main.Warn("Got UnauthorizedAccessException, sync folder {0} may be missing: {1}", sync.LocalPath, e);
-            Model.Instance.RaiseSynchronizationStatusEvent(this, new SynchonizationStatusEventArgs(SynchonizationStatusEventArgs.eStatus.IndexationError, sync.File, 0, Resources.Translations.INDEX_UNAUTHORIZED));
+            Model.Instance.RaiseSynchronizationStatusEvent(this, new SynchonizationStatusEventArgs(SynchonizationStatusEventArgs.eStatus.IndexationError, sync.File, 0, Translations.INDEX_UNAUTHORIZED));
             _prodConsMutex.Set();
           }
           catch (TimeoutException) {
