@@ -53,7 +53,7 @@ namespace Telmeria.Sysatia.Sync {
             var result = Model.Instance.DBHandler.SelectOne<T>(Sql.Builder.Where("SyncId=@0 AND RelativePath=@1",
                                                                      Model.Instance.PathController.GetSynchronizedDirByName(cont.Name).Id,
                                                                      relativePath));
-            if (result != null && (result.LastModified - currentLastModified).TotalSeconds < 1) {
+            if (result != null && Math.Abs((result.LastModified - currentLastModified).TotalSeconds) < 1) {
                return _account.DeserializeHash(result.Hash);
             }
          }
