@@ -32,9 +32,7 @@ namespace Telmeria.Sysatia.Sync
             model.QuotaEvent += (s, e) => Console.WriteLine("Quota {0}: {1}", e.Account, QuotaText(e));
             model.ConnectionRequested += (s, e) => Console.WriteLine("Connection requested");
 
-            var folder = args.Length == 3 ? Path.GetFullPath(args[2]) : null;
-            model.NewLogin = folder != null;
-            if (!model.Login(new Identifiers(args[0], args[1])))
+            if (!Login(model, args[0], args[1], args.Length == 3 ? args[2] : null))
             {
                 model.Dispose();
                 return 1;
@@ -42,14 +40,6 @@ namespace Telmeria.Sysatia.Sync
             model.Publication.PublicationEvent += (s, e) => Console.WriteLine("Publication {0}: {1} {2}", e.Kind,
                 e.Target.RelativePath, model.Publication.GetPublishUrl(e.Target));
             var sync = model.PathController.GetSynchronizedDirByName("default");
-            if (folder != null)
-            {
-                Directory.CreateDirectory(folder);
-                sync.LocalPath = folder;
-                sync.IsActive = true;
-                sync.Save();
-                model.FinishNewLogin();
-            }
             Console.WriteLine("Synchronizing {0} with the container {1}. {2}", sync.LocalPath, sync.Name, COMMANDS);
 
             string line;
@@ -66,6 +56,27 @@ namespace Telmeria.Sysatia.Sync
             }
             model.Dispose();
             return 0;
+        }
+
+        /// <summary>
+        /// With a folder, a first login into it (created if missing); without, the folder of an earlier login.
+        /// </summary>
+        public static bool Login(Model model, string login, string password, string folder)
+        {
+            model.NewLogin = folder != null;
+            if (!model.Login(new Identifiers(login, password)))
+                return false;
+            if (folder != null)
+            {
+                folder = Path.GetFullPath(folder);
+                Directory.CreateDirectory(folder);
+                var sync = model.PathController.GetSynchronizedDirByName("default");
+                sync.LocalPath = folder;
+                sync.IsActive = true;
+                sync.Save();
+                model.FinishNewLogin();
+            }
+            return true;
         }
 
         private static string QuotaText(QuotaEventArgs quota)
