@@ -50,11 +50,6 @@ namespace Telmeria.Sysatia.Cloud
         {
             return BitConverter.ToInt32(_digest, 0) ^ Size.GetHashCode();
         }
-
-        public override string ToString()
-        {
-            return BitConverter.ToString(_digest).Replace("-", "").ToLowerInvariant() + "/" + Size;
-        }
     }
 
     public class NamedContainer : IContainer
