@@ -148,6 +148,16 @@ namespace Telmeria.Sysatia.Cloud
             return key == prefix || key.StartsWith(prefix + "/");
         }
 
+        private IDictionary<string, string> ObjectMetadata(IStorableObject obj)
+        {
+            return WithRecords(r => r.Objects.ContainsKey(Key(obj)) ? new Dictionary<string, string>(r.Objects[Key(obj)]) : new Dictionary<string, string>(), false);
+        }
+
+        private void SetObjectMetadata(IStorableObject obj, IDictionary<string, string> metadata)
+        {
+            WithRecords(r => r.Objects[Key(obj)] = new Dictionary<string, string>(metadata ?? new Dictionary<string, string>()), true);
+        }
+
         private void ForgetRecords(Records records, string prefix)
         {
             foreach (var key in records.Objects.Keys.Where(k => IsAtOrBelow(k, prefix)).ToList())
@@ -169,14 +179,9 @@ namespace Telmeria.Sysatia.Cloud
             return relative.Length == 0 ? ContainerPath(obj.IContainer) : Path.Combine(ContainerPath(obj.IContainer), relative);
         }
 
-        private static bool IsFolder(string path)
-        {
-            return Directory.Exists(path);
-        }
-
         private IStorableObject Describe(IContainer container, string relativePath, string path, CancellationToken token)
         {
-            if (IsFolder(path))
+            if (Directory.Exists(path))
                 return new StorableObjectDescriptor(container, relativePath, true, null, 0);
             var info = new FileInfo(path);
             IHash hash = CacheHelper == null ? null : CacheHelper.Get(container, relativePath, info.LastWriteTimeUtc);
@@ -277,7 +282,7 @@ namespace Telmeria.Sysatia.Cloud
                 return null;
             if (metadata != null)
             {
-                foreach (var kv in WithRecords(r => r.Objects.ContainsKey(Key(obj)) ? r.Objects[Key(obj)] : new Dictionary<string, string>(), false))
+                foreach (var kv in ObjectMetadata(obj))
                     metadata[kv.Key] = kv.Value;
             }
             return Describe(obj.IContainer, obj.RelativePath.Trim('/'), path, token);
@@ -331,7 +336,7 @@ namespace Telmeria.Sysatia.Cloud
                 if (File.Exists(temp))
                     File.Delete(temp);
             }
-            WithRecords(r => r.Objects[Key(obj)] = new Dictionary<string, string>(metadata ?? new Dictionary<string, string>()), true);
+            SetObjectMetadata(obj, metadata);
         }
 
         public IDictionary<string, string> Get(Stream stream, IStorableObject obj, CancellationToken token, object target)
@@ -342,7 +347,7 @@ namespace Telmeria.Sysatia.Cloud
                 throw StorageError.FileNotFound;
             using (var file = File.OpenRead(path))
                 Transfer(file, stream, token, target, Channel.Download, DownloadBandwidth);
-            return WithRecords(r => r.Objects.ContainsKey(Key(obj)) ? new Dictionary<string, string>(r.Objects[Key(obj)]) : new Dictionary<string, string>(), false);
+            return ObjectMetadata(obj);
         }
 
         public void Mkdir(IStorableObject obj, CancellationToken token)
@@ -395,7 +400,7 @@ namespace Telmeria.Sysatia.Cloud
             var destination = PathOf(to);
             Directory.CreateDirectory(Path.GetDirectoryName(destination));
             File.Copy(source, destination, true);
-            WithRecords(r => r.Objects[Key(to)] = new Dictionary<string, string>(metadata ?? new Dictionary<string, string>()), true);
+            SetObjectMetadata(to, metadata);
         }
         #endregion
 
