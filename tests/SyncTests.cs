@@ -98,6 +98,18 @@ namespace Telmeria.Sysatia.Tests
         }
 
         [Fact]
+        public void AFolderDeletedWhileRunningTakesAllBelowItAlong()
+        {
+            Write(Local("dirdel/x.txt"), "x");
+            Write(Local("dirdel/sub/y.txt"), "y");
+            Login();
+            Sync();
+            WaitFor(() => File.Exists(Remote("dirdel/x.txt")) && File.Exists(Remote("dirdel/sub/y.txt")));
+            Directory.Delete(Local("dirdel"), true);
+            WaitFor(() => !Directory.Exists(Remote("dirdel")), 20);
+        }
+
+        [Fact]
         public void TheFullSynchronizationComesBackAfterTheChosenTime()
         {
             GlobalOptions.Instance.TimeBetweenSynchronization = 0;

@@ -6,8 +6,8 @@ namespace Telmeria.Sysatia.Sync.AI {
   internal partial class Synchronizer {
     static bool Covers(IStorableObject folder, IStorableObject obj)
     {
-      return folder.RelativePath == obj.RelativePath ||
-        (folder.Folder && (folder.RelativePath == string.Empty || obj.RelativePath.StartsWith(folder.RelativePath + "/")));
+      return folder.RelativePath == obj.RelativePath || folder.RelativePath == string.Empty ||
+        obj.RelativePath.StartsWith(folder.RelativePath + "/");
     }
 
     /// <summary>
