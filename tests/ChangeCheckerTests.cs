@@ -92,6 +92,7 @@ namespace Telmeria.Sysatia.Tests
             Assert.NotNull(InDb("same.txt"));
             Assert.Equal(Change.ActionType.ChangeConflict, Single(ChangeChecker.CheckChange(Known("other.txt", "1"), null, Remote("other.txt", "2"))));
             Assert.Null(InDb("other.txt"));
+            Assert.Equal(Change.ActionType.ChangeConflict, Single(ChangeChecker.CheckChange(Known("thing", "", true), null, Remote("thing", "remote"))));
         }
 
         [Fact]

@@ -109,7 +109,7 @@ namespace Telmeria.Sysatia.Sync.AI
             // and if the versin numbers match. If not, raise a conflict (one file need to be downloaded), ease syncer job
 
             if ((IsFolder(local) && IsFolder(remote)) || // special care if files are directories, they can't be 'conflicting'
-                local.Hash.Equals(remote.Hash)) // nominal case, files hash are the same
+                (!IsFolder(local) && local.Hash.Equals(remote.Hash))) // nominal case, files hash are the same
             {
                 // update db (!!! don't forget that db entry have the virtual flag to true !!!)
                 Model.Instance.DBHandler.Insert(local, true);
