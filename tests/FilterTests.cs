@@ -84,6 +84,9 @@ namespace Telmeria.Sysatia.Tests
             Assert.True(one.IsMatch("docs/file1.txt"));
             Assert.False(one.IsMatch("docs/file12.txt"));
             Assert.False(one.IsMatch("other/docs/file1.txt"));
+
+            Assert.False(new RelativePathFilter("").IsMatch(""));
+            Assert.False(new RelativePathFilter("*/").IsMatch(""));
         }
     }
 }

@@ -27,6 +27,8 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       public virtual bool IsMatch(Change c) => IsMatch(c.File.RelativePath);
 
       public virtual bool IsMatch(string path) {
+         if (path.Length == 0)
+            return false; // never the synchronized folder itself
          path = "/" + path;
          return Filter.IsMatch(path) || Filter.IsMatch(path.Substring(1)) || (FolderPattern && Filter.IsMatch(path + "/"));
       }
