@@ -117,15 +117,15 @@ namespace Telmeria.Sysatia.Sync
                 case "open":
                     Console.WriteLine(model.ShowSynchronizedDir() ? "Opened {0}" : "Will open {0} once logged in", sync.LocalPath);
                     break;
-                case "filter":
+                case "filter" when argument.Length > 0:
                     FilterHandler.Instance.UserFilters.Add(new RelativePathFilter(argument));
                     FilterHandler.Instance.SaveUserFilters();
                     Console.WriteLine("Filtered: {0}", argument);
                     break;
-                case "publish":
+                case "publish" when argument.Length > 0:
                     model.Publication.Publish(model.PathController.GetFile(Path.Combine(sync.LocalPath, argument)));
                     break;
-                case "unpublish":
+                case "unpublish" when argument.Length > 0:
                     model.Publication.Unpublish(model.PathController.GetFile(Path.Combine(sync.LocalPath, argument)));
                     break;
                 default:
