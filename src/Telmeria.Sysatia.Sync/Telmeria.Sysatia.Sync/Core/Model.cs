@@ -389,17 +389,17 @@ namespace Telmeria.Sysatia.Sync
             DirtyObjects.Clear();
             this.StateManager.StateChangedEvent -= StateManager_StateChangedEvent;
 
+            var activityCancelTokenSrc = _activityCancelTokenSrc;
+            var loginCancelTokenSrc = _loginCancelTokenSrc;
             if (_activityCancelTokenSrc != null)
             {
                 _activityCancelTokenSrc.Cancel();
-                _activityCancelTokenSrc.Dispose();
                 _activityCancelTokenSrc = null;
             }
 
             if (_loginCancelTokenSrc != null)
             {
                 _loginCancelTokenSrc.Cancel();
-                _loginCancelTokenSrc.Dispose();
                 _loginCancelTokenSrc = null;
             }
             
@@ -410,6 +410,9 @@ namespace Telmeria.Sysatia.Sync
                 ApiProxy.Stop();
                 ApiProxy = null;
             }
+            // only now: the consumer and synchronizer threads that ApiProxy.Stop ended waited on their tokens
+            activityCancelTokenSrc?.Dispose();
+            loginCancelTokenSrc?.Dispose();
             if (Publication != null)
             {
                 Publication.Stop();
