@@ -93,6 +93,8 @@ namespace Telmeria.Sysatia.Tests
             Assert.Equal("512 B", Measure.GetHumanFriendlyValue(512));
             Assert.Equal("1.5 KB", Measure.GetHumanFriendlyValue(1536));
             Assert.Equal("3 GB", Measure.GetHumanFriendlyValue(3L * 1024 * 1024 * 1024));
+            Assert.Equal("7 PB", Measure.GetHumanFriendlyValue(7 * Math.Pow(1024, 5)));
+            Assert.Equal("2048 PB", Measure.GetHumanFriendlyValue(2 * Math.Pow(1024, 6)));
         }
 
         [Fact]

@@ -8,9 +8,9 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       public static string GetHumanFriendlyValue(double qty, int precision = 2, string unit = null) {
          unit = unit ?? Translations.BYTE_UNIT;
          if (qty > 1d) {
-            for (var i = 0; i < _metrics.Count(); i++) {
+            for (var i = 0; i <= _metrics.Count(); i++) {
                var val = qty / Math.Pow(1024, i);
-               if (val < 1) {
+               if (val < 1 || i == _metrics.Count()) { // past the last unit: in the last unit
                   return Math.Round(val * 1024, precision) + " " + _metrics[i - 1] + unit;
                }
             }
