@@ -128,13 +128,37 @@ namespace Telmeria.Sysatia.Cloud
         private T WithRecords<T>(Func<Records, T> action, bool write)
         {
             lock (_recordsLock)
+            using (var file = LockRecords())
             {
-                var path = Path.Combine(_root, ".records.json");
-                var records = File.Exists(path) ? JsonConvert.DeserializeObject<Records>(File.ReadAllText(path)) : new Records();
+                var text = new StreamReader(file).ReadToEnd();
+                var records = text.Length > 0 ? JsonConvert.DeserializeObject<Records>(text) : new Records();
                 var result = action(records);
                 if (write)
-                    File.WriteAllText(path, JsonConvert.SerializeObject(records));
+                {
+                    file.SetLength(0);
+                    using (var writer = new StreamWriter(file))
+                        writer.Write(JsonConvert.SerializeObject(records));
+                }
                 return result;
+            }
+        }
+
+        /// <summary>The records file, locked against the other processes of this account (the lock ends with the stream).</summary>
+        private FileStream LockRecords()
+        {
+            while (true)
+            {
+                var file = new FileStream(Path.Combine(_root, ".records.json"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                try
+                {
+                    file.Lock(0, 1);
+                    return file;
+                }
+                catch (IOException)
+                {
+                    file.Dispose();
+                    Thread.Sleep(10);
+                }
             }
         }
 
