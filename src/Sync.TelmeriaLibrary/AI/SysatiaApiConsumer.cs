@@ -334,7 +334,7 @@ namespace Telmeria.Sysatia.Sync.AI
         private bool DoLocalRename(Change change, CancellationToken token)
         {
             Log.Main.Info("Local rename : " + change.File.LocalPath + " => " + change.RenamedLocalPath + " (for " + change.File.FullPath + " => {" + change.RenamedContainer.SyncName + "}/" + change.RenamedFilePath + ")");
-            if (!CheckLocalPathCorrectness(new File(change.RenamedFilePath, change.File.Container, DateTime.MinValue, change.File.Size, null, change.File.Folder)))
+            if (!CheckLocalPathCorrectness(new File(change.RenamedFilePath, change.RenamedContainer, DateTime.MinValue, change.File.Size, null, change.File.Folder)))
                 throw new UnrecoverableError("incorrect file name");
 
             System.IO.File.Move(change.File.LocalPath, RootPathController.Combine(change.RenamedContainer.LocalPath, change.RenamedLocalPath));
@@ -378,7 +378,7 @@ namespace Telmeria.Sysatia.Sync.AI
                 else
                     throw;
             }
-            if (!change.IsVirtual && !_cancelToken.IsCancellationRequested)
+            if (!change.IsVirtual && !token.IsCancellationRequested)
             {
                 var newFile = new File(change.RenamedFilePath, change.RenamedContainer, renamedFileInfo.LastWriteTimeUtc, change.File.Size, change.File.Hash, change.File.Folder);
                 newFile.LastUploadDate = DateTime.UtcNow;
@@ -391,7 +391,7 @@ namespace Telmeria.Sysatia.Sync.AI
         private bool DoLocalCopy(Change change, CancellationToken token)
         {
             Log.Main.Info("Local copy: " + change.File.LocalPath + " => " + change.RenamedLocalPath + " (for " + change.File.FullPath + " => {" + change.RenamedContainer.SyncName + "}/" + change.RenamedFilePath + ")");
-            if (!CheckLocalPathCorrectness(new File(change.RenamedFilePath, change.File.Container, DateTime.MinValue, change.File.Size, null, change.File.Folder)))
+            if (!CheckLocalPathCorrectness(new File(change.RenamedFilePath, change.RenamedContainer, DateTime.MinValue, change.File.Size, null, change.File.Folder)))
                 throw new UnrecoverableError("incorrect file name");
 
             System.IO.File.Copy(change.File.LocalPath, RootPathController.Combine(change.RenamedContainer.LocalPath, change.RenamedLocalPath));
@@ -399,17 +399,18 @@ namespace Telmeria.Sysatia.Sync.AI
             if (_webservice.Exists(change.RenamedObject, token, metadata) != null)
             {
                 string dateString;
+                DateTime date;
                 var fileInfo = new FileInfo(change.RenamedLocalPath);
-                if (metadata.TryGetValue("hubiclocalcreationdate", out dateString))
+                if (metadata.TryGetValue("hubiclocalcreationdate", out dateString) && DateTime.TryParse(dateString, out date))
                 {
-                    fileInfo.CreationTimeUtc = DateTime.Parse(dateString);
+                    fileInfo.CreationTimeUtc = date;
                 }
-                if (metadata.TryGetValue("hubiclocallastmodified", out dateString))
+                if (metadata.TryGetValue("hubiclocallastmodified", out dateString) && DateTime.TryParse(dateString, out date))
                 {
-                    fileInfo.LastWriteTimeUtc = DateTime.Parse(dateString);
+                    fileInfo.LastWriteTimeUtc = date;
                 }
             }
-            if (!change.IsVirtual && !_cancelToken.IsCancellationRequested)
+            if (!change.IsVirtual && !token.IsCancellationRequested)
             {
                 var newFile = change.RenamedContainer.GetFile(change.RenamedFilePath) ?? new File();
                 newFile.Update(change.RenamedContainer, change.RenamedFilePath);
@@ -431,21 +432,27 @@ namespace Telmeria.Sysatia.Sync.AI
             {
                 token.ThrowIfCancellationRequested();
                 var tmpThumbnailPath = System.IO.Path.GetTempFileName();
-                success = ThumbnailUtils.GenerateThumb(originalPath, tmpThumbnailPath,
-                    (ThumbnailUtils.ThumbnailKind)i);
-                if (success)
+                try
                 {
-                    var fileInfo = new FileInfo(tmpThumbnailPath);
-                    IStorableObject desc;
-                    using (var fileStream = fileInfo.OpenRead())
+                    success = ThumbnailUtils.GenerateThumb(originalPath, tmpThumbnailPath,
+                        (ThumbnailUtils.ThumbnailKind)i);
+                    if (success)
                     {
-                        desc = new StorableObjectDescriptor(change.File.Container, thumbPaths[i], false,
-                            _webservice.ComputeHash(null, fileStream, token), fileInfo.Length);
-                        fileStream.Seek(0, SeekOrigin.Begin);
-                        _webservice.Put(fileStream, desc, token);
+                        var fileInfo = new FileInfo(tmpThumbnailPath);
+                        IStorableObject desc;
+                        using (var fileStream = fileInfo.OpenRead())
+                        {
+                            desc = new StorableObjectDescriptor(change.File.Container, thumbPaths[i], false,
+                                _webservice.ComputeHash(null, fileStream, token), fileInfo.Length);
+                            fileStream.Seek(0, SeekOrigin.Begin);
+                            _webservice.Put(fileStream, desc, token);
+                        }
                     }
                 }
-                System.IO.File.Delete(tmpThumbnailPath);
+                finally
+                {
+                    System.IO.File.Delete(tmpThumbnailPath);
+                }
             }
             return success;
         }
@@ -555,7 +562,7 @@ namespace Telmeria.Sysatia.Sync.AI
                 }
             }
             if (!r && !_blackList.ContainsKey(c.File.LocalPath))
-                _blackList.Add(c.File.LocalPath, DateTime.Now);
+                _blackList[c.File.LocalPath] = DateTime.Now;
             Model.Instance.RaiseSynchronizationStatusEvent(this, new SynchonizationStatusEventArgs(SynchonizationStatusEventArgs.eStatus.SynchronizationItemEnd, c.File, 0, null));
             return r;
         }
@@ -594,7 +601,10 @@ namespace Telmeria.Sysatia.Sync.AI
 
         private void EndTask(Task<bool> t)
         {
-            if(_largeOperationPool.ContainsKey(t))
+            bool large;
+            lock (_largeOperationPool)
+                large = _largeOperationPool.ContainsKey(t);
+            if(large)
                 EndTask(t, _largeOperationPool);
             else
                 EndTask(t, _miscOperationPool);
