@@ -266,8 +266,8 @@ namespace Telmeria.Sysatia.Sync.AI {
 
         Dictionary<string, List<IStorableObject>> pendingSynchroCopy;
         lock (_pendingSynchronizations) {
-          pendingSynchroCopy = _pendingSynchronizations;
-          _pendingSynchronizations = new Dictionary<string, List<IStorableObject>>();
+          pendingSynchroCopy = new Dictionary<string, List<IStorableObject>>(_pendingSynchronizations);
+          _pendingSynchronizations.Clear();
         }
 
         bool didSomething = false;
@@ -476,6 +476,8 @@ namespace Telmeria.Sysatia.Sync.AI {
     {
       Model.Instance.InitializationDoneEvent -= this.Model_InitializationDoneEvent;
       Model.Instance.PathController.SynchronizedDirChanged -= this.PathController_SynchronizedDirChanged;
+      Model.Instance.StateManager.StateChangedEvent -= this.StateManager_StateChangedEvent;
+      Model.Instance.ConflictEvent -= this.Instance_ConflictEvent;
 
       if (_thread != null)
       if (_thread.IsAlive && !_thread.Join(1000)) {
