@@ -76,6 +76,7 @@ namespace Telmeria.Sysatia.Sync.AI
         private object _lockable;
         private TimeSpan _interval;
         private Dictionary<string, IPublishUrl> _publishedFiles;
+        private bool _stopped;
 
         public Publication(IAccount webservice, TimeSpan? interval = null)
         {
@@ -105,6 +106,7 @@ namespace Telmeria.Sysatia.Sync.AI
 
         public void Start()
         {
+            _stopped = false;
             Model.Instance.InitializationDoneEvent += Model_InitializationDoneEvent;
         }
 
@@ -126,7 +128,11 @@ namespace Telmeria.Sysatia.Sync.AI
                 _publishedFiles = new Dictionary<string, IPublishUrl>();
             }
 
-            _timer.Stop();
+            lock (_lockable)
+            {
+                _stopped = true;
+                _timer.Stop();
+            }
         }
 
         private static string MakeIdentifier(IStorableObject obj)
@@ -136,7 +142,10 @@ namespace Telmeria.Sysatia.Sync.AI
 
         public bool IsPublished(IStorableObject file)
         {
-            return _publishedFiles.ContainsKey(MakeIdentifier(file));
+            lock (_lockable)
+            {
+                return _publishedFiles.ContainsKey(MakeIdentifier(file));
+            }
         }
 
         public void Publish(IStorableObject file)
@@ -146,7 +155,10 @@ namespace Telmeria.Sysatia.Sync.AI
                 IPublishUrl result = _webservice.Publish(file, string.Empty);
                 if (result != null)
                 {
-                    _publishedFiles[MakeIdentifier(file)] = result;
+                    lock (_lockable)
+                    {
+                        _publishedFiles[MakeIdentifier(file)] = result;
+                    }
                     RaisePublicationEvent(file, PublicationEventKind.Published);
                 }
             }
@@ -174,7 +186,10 @@ namespace Telmeria.Sysatia.Sync.AI
             try
             {
                 _webservice.Unpublish(file);
-                _publishedFiles.Remove(MakeIdentifier(file));
+                lock (_lockable)
+                {
+                    _publishedFiles.Remove(MakeIdentifier(file));
+                }
                 RaisePublicationEvent(file, PublicationEventKind.Unpublished);
             }
             catch (WebServiceException e)
@@ -239,7 +254,11 @@ namespace Telmeria.Sysatia.Sync.AI
             {
                 Log.Main.Error("Got exception: {0}", e);
             }
-            _timer.Start();
+            lock (_lockable)
+            {
+                if (!_stopped)
+                    _timer.Start();
+            }
         }
 
         public void Dispose()
