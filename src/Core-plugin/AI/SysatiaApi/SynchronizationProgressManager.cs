@@ -28,6 +28,7 @@ namespace Telmeria.Sysatia.Sync.AI
     class SynchronizationProgressManager
     {
         SynchronizationStatus _status;
+        readonly object _statusLock = new object();
         IDictionary<Change, long> _currentOperations;
 
         public SynchronizationProgressManager(IEnumerable<Change> initialChanges = null)
@@ -45,7 +46,7 @@ namespace Telmeria.Sysatia.Sync.AI
 
         private void HandleChange(Change.ActionType action, long size, int inc = 1)
         {
-            lock (_status)
+            lock (_statusLock)
             {
                 switch (action)
                 {
@@ -80,7 +81,8 @@ namespace Telmeria.Sysatia.Sync.AI
 
         public void Clear()
         {
-            _status = new SynchronizationStatus();
+            lock (_statusLock)
+                _status = new SynchronizationStatus();
         }
 
         public void BandwidthConsumed(object sender, BandwidthConsumedEventArgs e)
@@ -91,7 +93,7 @@ namespace Telmeria.Sysatia.Sync.AI
                 return;
             }
 
-            lock (_status)
+            lock (_statusLock)
             {
                 switch (e.Channel)
                 {
@@ -125,7 +127,7 @@ namespace Telmeria.Sysatia.Sync.AI
 
         public void OperationCompleted(Change c)
         {
-            lock (_status)
+            lock (_statusLock)
             {
                 switch (c.Action)
                 {
@@ -151,7 +153,7 @@ namespace Telmeria.Sysatia.Sync.AI
         {
             long currentBytes;
             _currentOperations.TryGetValue(c, out currentBytes);
-            lock (_status)
+            lock (_statusLock)
             {
                 switch (c.Action)
                 {
@@ -169,7 +171,7 @@ namespace Telmeria.Sysatia.Sync.AI
 
         public SynchronizationStatus GetCurrentStatus()
         {
-            lock (_status)
+            lock (_statusLock)
             {
                 return (SynchronizationStatus)_status.Clone();
             }

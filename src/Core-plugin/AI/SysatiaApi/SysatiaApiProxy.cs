@@ -62,6 +62,8 @@ namespace Telmeria.Sysatia.Sync.AI
             _producer = null;
             _consumer = null;
             _fileSynchronizer = null;
+            if (_changeBuffer != null) { _changeBuffer.Dispose(); _changeBuffer = null; }
+            if (_prodConsMutex != null) { _prodConsMutex.Dispose(); _prodConsMutex = null; }
         }
 
         public void TemporaryBlackList(string absolutePath, bool isDir)
