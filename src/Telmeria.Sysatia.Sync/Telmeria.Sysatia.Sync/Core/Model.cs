@@ -58,6 +58,7 @@ namespace Telmeria.Sysatia.Sync
             get { return _loginCancelTokenSrc.Token; }
         }
         private CancellationTokenSource _activityCancelTokenSrc;
+        private readonly List<CancellationTokenSource> _abortedActivityTokenSrcs = new List<CancellationTokenSource>();
         internal CancellationToken ActivityCancelToken
         {
             get { return _activityCancelTokenSrc.Token; }
@@ -359,7 +360,8 @@ namespace Telmeria.Sysatia.Sync
         internal void AbortActivities()
         {
             _activityCancelTokenSrc.Cancel();
-            _activityCancelTokenSrc.Dispose();
+            // disposed by Stop, once the threads that may still hold its token have ended
+            lock (_abortedActivityTokenSrcs) _abortedActivityTokenSrcs.Add(_activityCancelTokenSrc);
             _activityCancelTokenSrc = new CancellationTokenSource();
         }
 
@@ -413,6 +415,11 @@ namespace Telmeria.Sysatia.Sync
             // only now: the consumer and synchronizer threads that ApiProxy.Stop ended waited on their tokens
             activityCancelTokenSrc?.Dispose();
             loginCancelTokenSrc?.Dispose();
+            lock (_abortedActivityTokenSrcs)
+            {
+                _abortedActivityTokenSrcs.ForEach(src => src.Dispose());
+                _abortedActivityTokenSrcs.Clear();
+            }
             if (Publication != null)
             {
                 Publication.Stop();
