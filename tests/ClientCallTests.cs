@@ -64,6 +64,7 @@ namespace Telmeria.Sysatia.Tests
             Assert.False(M.PathController.IsSynchronizationNameValid("default", out reason));
             Assert.True(M.PathController.IsSynchronizationNameValid("photos", out reason));
 
+            Assert.Throws<RootPathController.NestedSyncException>(() => M.PathController.CreateNewSynchronizedDir("again", Folder, true));
             var photos = M.PathController.CreateNewSynchronizedDir("photos", Path.Combine(Root, "photos"), true);
             Assert.Equal(Path.Combine(Root, "photos"), M.CurrentAccount.Metadata(photos, CancellationToken.None, true)["sysatia-syncfolder-localpath"]);
             Write(Path.Combine(Root, "photos", "p.txt"), "photo");

@@ -109,7 +109,8 @@ namespace Telmeria.Sysatia.Sync
             switch (e.Kind)
             {
                 case SynchronizedDirChangedEventArgs.EventKind.Removed:
-                    _SynchronizedDirs.Remove(e.Sync.Name);
+                    lock (_SynchronizedDirs)
+                        _SynchronizedDirs.Remove(e.Sync.Name);
                     break;
             }
         }
@@ -125,7 +126,7 @@ namespace Telmeria.Sysatia.Sync
             {
                 if (_SynchronizedDirs.Values.Any(
                     sync => !string.IsNullOrEmpty(sync.LocalPath) && sync != exclude &&
-                        (absPath.StartsWith(NormalizedPath(sync.LocalPath) + '/') || NormalizedPath(sync.LocalPath).StartsWith(absPath + '/'))))
+                        (absPath == NormalizedPath(sync.LocalPath) || absPath.StartsWith(NormalizedPath(sync.LocalPath) + '/') || NormalizedPath(sync.LocalPath).StartsWith(absPath + '/'))))
                     return false;
             }
             return true;
