@@ -118,6 +118,13 @@ namespace Telmeria.Sysatia.Tests
             var copy = new Identifiers { Login = "alice", EncryptedPassword = ids.EncryptedPassword };
             var password = new System.Net.NetworkCredential(string.Empty, copy.DecryptedPassword).Password;
             Assert.Equal("secret", password);
+            Assert.NotEqual(ids.EncryptedPassword, new Identifiers("alice", "secret").EncryptedPassword);
+            Assert.True(new Identifiers().IsEmpty());
+
+            var encryption = new Encryption();
+            var altered = Convert.FromBase64String(encryption.Encrypt("a password of more than one block", "alice"));
+            altered[altered.Length - 40] ^= 1;
+            Assert.Throws<FormatException>(() => encryption.Decrypt(Convert.ToBase64String(altered), "alice"));
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       }
 
       public bool IsEmpty() {
-         return Login.Length == 0;
+         return string.IsNullOrEmpty(Login);
       }
    }
 }
