@@ -102,8 +102,8 @@ namespace Telmeria.Sysatia.Sync
 
             if (IsPaused || !GlobalOptions.Instance.Planning.ElementAt(DateTime.Now.Hour))
                 CurrentState = State.Paused;
-            else if (CurrentState > State.Paused && (IsIndexing || IsSynchronizing))
-                return;
+            else if (IsIndexing || IsSynchronizing)
+                CurrentState = State.Busy;
             else
                 CurrentState = State.Idle;
 

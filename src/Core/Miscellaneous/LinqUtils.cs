@@ -31,13 +31,14 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       }
 
       public static int FirstIndex<TSource>(this IEnumerable<TSource> source, Func<TSource, bool> predicate) {
-         var enu = source.GetEnumerator();
-         var i = 0;
-         while (enu.MoveNext()) {
-            if (predicate(enu.Current)) {
-               return i;
+         using (var enu = source.GetEnumerator()) {
+            var i = 0;
+            while (enu.MoveNext()) {
+               if (predicate(enu.Current)) {
+                  return i;
+               }
+               ++i;
             }
-            ++i;
          }
 
          return -1;

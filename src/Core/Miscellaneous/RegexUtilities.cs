@@ -53,7 +53,7 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
          // Return true if strIn is in valid phone number format.
          try {
             strIn = strIn.Replace(" ", string.Empty);
-            return Regex.IsMatch(strIn, @"(\+\d{2}|0)\d{9}");
+            return Regex.IsMatch(strIn, @"^(\+\d{2}|0)\d{9}$");
          }
          catch (Exception) {
             return false;

@@ -18,9 +18,9 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
          }
 
          try {
-            var process = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryDirectory);
-            process.SetValue(key, value);
-            process.Close();
+            using (var process = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryDirectory)) {
+               process.SetValue(key, value);
+            }
          }
          catch (Exception e) {
             Utility.Log.Main.Warn("Failed to export key {0} in {1}: {2}", key, registryDirectory, e);
@@ -32,12 +32,11 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       ///    or use the default value if nothing is found
       /// </summary>
       public static string Import(string key, string registryDirectory, string defaultValue = "") {
-         RegistryKey process;
          var toReturn = defaultValue;
          try {
-            process = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryDirectory);
-            toReturn = process.GetValue(key).ToString();
-            process.Close();
+            using (RegistryKey process = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryDirectory)) {
+               toReturn = process.GetValue(key).ToString();
+            }
          }
          catch (Exception e) {
             Utility.Log.Main.Debug("Failed to import key {0} in {1}, taking default: {2}", key, registryDirectory, e);
@@ -51,9 +50,9 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       /// </summary>
       public static void Delete(string key, string registryDirectory) {
          try {
-            var process = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryDirectory);
-            process.DeleteValue(key);
-            process.Close();
+            using (var process = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryDirectory)) {
+               process.DeleteValue(key);
+            }
          }
          catch (Exception e) {
             Utility.Log.Main.Warn("Failed to delete key {0} in {1}: {2}", key, registryDirectory, e);

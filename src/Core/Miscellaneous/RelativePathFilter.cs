@@ -30,7 +30,7 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
          if (path.Length == 0)
             return false; // never the synchronized folder itself
          path = "/" + path;
-         return Filter.IsMatch(path) || Filter.IsMatch(path.Substring(1)) || (FolderPattern && Filter.IsMatch(path + "/"));
+         return Filter.IsMatch(path) || Filter.IsMatch(path.Substring(1)) || (FolderPattern && (Filter.IsMatch(path + "/") || Filter.IsMatch(path.Substring(1) + "/")));
       }
    }
 }

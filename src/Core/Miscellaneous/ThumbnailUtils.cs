@@ -58,7 +58,7 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       public static bool GenerateThumb(string source, string destination, ThumbnailKind kind) {
          try {
             var thumbSize = THUMBNAIL_FORMATS[(int) kind];
-            using (FileStream writer = File.OpenWrite(destination)) {
+            using (FileStream writer = File.Create(destination)) {
                ThumbnailGenerator.GenerateThumbnail(source, writer, thumbSize.Width,
                                                     thumbSize.Height);
             }
