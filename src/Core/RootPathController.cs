@@ -100,7 +100,8 @@ namespace Telmeria.Sysatia.Sync
 
         public void Stop()
         {
-            _SynchronizedDirs.Clear();
+            lock (_SynchronizedDirs)
+                _SynchronizedDirs.Clear();
         }
         #endregion
 
