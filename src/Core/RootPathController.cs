@@ -127,7 +127,7 @@ namespace Telmeria.Sysatia.Sync
             {
                 if (_SynchronizedDirs.Values.Any(
                     sync => !string.IsNullOrEmpty(sync.LocalPath) && sync != exclude &&
-                        (absPath == NormalizedPath(sync.LocalPath) || absPath.StartsWith(NormalizedPath(sync.LocalPath) + '/') || NormalizedPath(sync.LocalPath).StartsWith(absPath + '/'))))
+                        ((absPath + '/').StartsWith(NormalizedPath(sync.LocalPath) + '/') || NormalizedPath(sync.LocalPath).StartsWith(absPath + '/'))))
                     return false;
             }
             return true;
