@@ -31,7 +31,7 @@ namespace Telmeria.Sysatia.Sync
         private Timer _hourlyTimer;
 
         private Option.Option _option;
-        private Model _m;
+        private Model _model;
 
         public event EventHandler<StateChangedEventArgs> StateChangedEvent;
         // Properties
@@ -78,18 +78,18 @@ namespace Telmeria.Sysatia.Sync
             }
         }
 
-        public StateManager(Model m)
+        public StateManager(Model model)
         {
-            _m = m;
+            _model = model;
             _currentState = State.NotConnected;
-            _option = m.Option;
+            _option = model.Option;
 
             _hourlyTimer = new Timer();
             _hourlyTimer.AutoReset = false;
             _hourlyTimer.Elapsed += hourlyTimer_Elapsed;
 
-            m.LoginEvent += Model_LoginEvent;
-            m.SynchronizationStatusEvent += Model_SynchronizationStatusEvent;
+            model.LoginEvent += Model_LoginEvent;
+            model.SynchronizationStatusEvent += Model_SynchronizationStatusEvent;
             GlobalOptions.Instance.PropertyChanged += GlobalOptions_PropertyChanged;
 
             hourlyTimer_Elapsed(null, null);
@@ -97,7 +97,7 @@ namespace Telmeria.Sysatia.Sync
 
         private void SetCurrentIdleState(bool raiseAllDone = false)
         {
-            if (!_m.IsLogged)
+            if (!_model.IsLogged)
                 return;
 
             if (IsPaused || !GlobalOptions.Instance.Planning.ElementAt(DateTime.Now.Hour))
@@ -110,7 +110,7 @@ namespace Telmeria.Sysatia.Sync
             if (raiseAllDone && !IsIndexing && !IsSynchronizing)
             {
                 Log.Main.Debug("All done");
-                _m.RaiseSynchronizationStatusEvent(this, new SynchonizationStatusEventArgs(SynchonizationStatusEventArgs.eStatus.AllDone, null, 0, null));
+                _model.RaiseSynchronizationStatusEvent(this, new SynchonizationStatusEventArgs(SynchonizationStatusEventArgs.eStatus.AllDone, null, 0, null));
             }
         }
 

@@ -54,7 +54,7 @@ namespace Telmeria.Sysatia.Sync.AI
         {
             lock (this)
             {
-                string key = _makePathKey(ch.File.Container, ch.File.RelativePath);
+                string key = MakePathKey(ch.File.Container, ch.File.RelativePath);
 
                 // we try to detect if the 'delete' part of a move operation appeared before the
                 // 'put/mkdir' part
@@ -198,9 +198,9 @@ namespace Telmeria.Sysatia.Sync.AI
                         conflict.AddDependency(ch);
                     }
 
-                    string parent2 = RootPathController.SplitLastElement(ch.RenamedFilePath).Item1;
-                    if (!string.IsNullOrEmpty(parent2))
-                        ch.AddDependencies(GetByPath(ch.RenamedContainer, parent2, c => c.Action == Change.ActionType.RemoteMkdir));
+                    string remoteTargetParent = RootPathController.SplitLastElement(ch.RenamedFilePath).Item1;
+                    if (!string.IsNullOrEmpty(remoteTargetParent))
+                        ch.AddDependencies(GetByPath(ch.RenamedContainer, remoteTargetParent, c => c.Action == Change.ActionType.RemoteMkdir));
 
                     hasNoDependency = hasNoDependency && ch.Action != Change.ActionType.RemoteCopy;
                     goto case Change.ActionType.RemoteDelete;
@@ -216,9 +216,9 @@ namespace Telmeria.Sysatia.Sync.AI
                         conflict.AddDependency(ch);
                     }
 
-                    string parent3 = RootPathController.SplitLastElement(ch.RenamedFilePath).Item1;
-                    if (!string.IsNullOrEmpty(parent3))
-                        ch.AddDependencies(GetByPath(ch.RenamedContainer, parent3, c => c.Action == Change.ActionType.LocalMkdir));
+                    string localTargetParent = RootPathController.SplitLastElement(ch.RenamedFilePath).Item1;
+                    if (!string.IsNullOrEmpty(localTargetParent))
+                        ch.AddDependencies(GetByPath(ch.RenamedContainer, localTargetParent, c => c.Action == Change.ActionType.LocalMkdir));
 
                     hasNoDependency = hasNoDependency && ch.Action != Change.ActionType.LocalCopy;
                     goto case Change.ActionType.LocalDelete;
@@ -229,7 +229,7 @@ namespace Telmeria.Sysatia.Sync.AI
         private IEnumerable<Change> GetByPath(IContainer cont, string relativePath, Func<Change, bool> predicate)
         {
             List<Change> changes;
-            if (_byPath.TryGetValue(_makePathKey(cont, relativePath), out changes))
+            if (_byPath.TryGetValue(MakePathKey(cont, relativePath), out changes))
                 return changes.Where(predicate);
 
             return Enumerable.Empty<Change>();
@@ -249,32 +249,32 @@ namespace Telmeria.Sysatia.Sync.AI
                 if ((ch.Action & (Change.ActionType.RemoteDelete | Change.ActionType.RemoteCopy)) != 0)
                 {
                     var otherAction = ch.Action == Change.ActionType.RemoteCopy ? Change.ActionType.RemoteDelete : Change.ActionType.RemoteCopy;
-                    var movedMkdir = changes.FirstOrDefault(c => c.Action == otherAction && c.Status== Change.ChangeStatus.Todo);
-                    if (movedMkdir != null)
+                    var otherHalf = changes.FirstOrDefault(c => c.Action == otherAction && c.Status== Change.ChangeStatus.Todo);
+                    if (otherHalf != null)
                     {
                         Log.Main.Info("Remote move detected for {0}", ch.File.FullPath);
-                        InternalRemove(movedMkdir, false, true);
+                        InternalRemove(otherHalf, false, true);
                         ch.Cancel();
 
                         // move the 'copied' one
-                        Change sourceMkdir = (ch.Action == Change.ActionType.RemoteCopy ? ch : movedMkdir);
-                        return new Change(sourceMkdir.File, Change.ActionType.RemoteRename, sourceMkdir.RenamedFilePath, sourceMkdir.RenamedContainer, sourceMkdir.IsVirtual, 0);
+                        Change copyChange = (ch.Action == Change.ActionType.RemoteCopy ? ch : otherHalf);
+                        return new Change(copyChange.File, Change.ActionType.RemoteRename, copyChange.RenamedFilePath, copyChange.RenamedContainer, copyChange.IsVirtual, 0);
                     }
                 }
 
                 if ((ch.Action & (Change.ActionType.LocalDelete | Change.ActionType.LocalCopy)) != 0)
                 {
                     var otherAction = (ch.Action == Change.ActionType.LocalCopy ? Change.ActionType.LocalDelete : Change.ActionType.LocalCopy);
-                    var movedPut = changes.FirstOrDefault(c => c.Action == otherAction && c.Status == Change.ChangeStatus.Todo);
-                    if (movedPut != null)
+                    var otherHalf = changes.FirstOrDefault(c => c.Action == otherAction && c.Status == Change.ChangeStatus.Todo);
+                    if (otherHalf != null)
                     {
                         Log.Main.Info("Remote move detected for {0}", ch.File.FullPath);
-                        InternalRemove(movedPut, false, true);
+                        InternalRemove(otherHalf, false, true);
                         ch.Cancel();
 
                         // move the 'copied' one
-                        Change sourcePut = (ch.Action == Change.ActionType.LocalCopy ? ch : movedPut);
-                        return new Change(sourcePut.File, Change.ActionType.LocalRename, sourcePut.RenamedFilePath, sourcePut.RenamedContainer, sourcePut.IsVirtual, 0);
+                        Change copyChange = (ch.Action == Change.ActionType.LocalCopy ? ch : otherHalf);
+                        return new Change(copyChange.File, Change.ActionType.LocalRename, copyChange.RenamedFilePath, copyChange.RenamedContainer, copyChange.IsVirtual, 0);
                     }
                 }
             }
@@ -291,7 +291,7 @@ namespace Telmeria.Sysatia.Sync.AI
 
             ch.Cancel();
 
-            string path = _makePathKey(ch.File.Container, ch.File.RelativePath);
+            string path = MakePathKey(ch.File.Container, ch.File.RelativePath);
             List<Change> changes;
             if (!_byPath.TryGetValue(path, out changes))
                 return false;
@@ -335,7 +335,7 @@ namespace Telmeria.Sysatia.Sync.AI
                 ChangeRemoved(this, new ChangeEventArgs(c));
         }
 
-        private static string _makePathKey(IContainer sync, string relativePath)
+        private static string MakePathKey(IContainer sync, string relativePath)
         {
             return sync.Name + '/' + relativePath;
         }

@@ -69,29 +69,29 @@ namespace Telmeria.Sysatia.Sync.AI
                 return new[] { new Change(local, Change.ActionType.ChangeConflict, string.Empty, null, false, 0) };
             else
             {
-                IHash x = local.Hash;
-                IHash y = remote.Hash;
-                IHash z = db.Hash;
+                IHash localHash = local.Hash;
+                IHash remoteHash = remote.Hash;
+                IHash dbHash = db.Hash;
 
-                if (x.Equals(y))
+                if (localHash.Equals(remoteHash))
                 {
-                    if (!x.Equals(z) || local.Size != db.Size || local.LastModifiedDate != db.LastModifiedDate)
+                    if (!localHash.Equals(dbHash) || local.Size != db.Size || local.LastModifiedDate != db.LastModifiedDate)
                         Model.Instance.DBHandler.Update(local, true);
                     return NoChange;
                 }
                 else
                 {
                     Change[] changes = new Change[1];
-                    if (!z.Equals(x) && !x.Equals(y) && !z.Equals(y)) // normal change --> conflict
+                    if (!dbHash.Equals(localHash) && !localHash.Equals(remoteHash) && !dbHash.Equals(remoteHash)) // normal change --> conflict
                     {
                         changes[0] = new Change(local, Change.ActionType.ChangeConflict, string.Empty, null, false, 0);
                     }
-                    else if (!z.Equals(x)) // local file last revision, upload needed
+                    else if (!dbHash.Equals(localHash)) // local file last revision, upload needed
                     {
                         long sizeDelta = local.Size - remote.Size;
                         changes[0] = new Change(local, Change.ActionType.Upload, string.Empty, null, false, sizeDelta);
                     }
-                    else if (!x.Equals(y)) // remote file last revision, download needed
+                    else if (!localHash.Equals(remoteHash)) // remote file last revision, download needed
                     {
                         long sizeDelta = remote.Size - local.Size;
                         File nfile = File.FromIStorableObject(remote, false);

@@ -18,8 +18,8 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
          }
 
          try {
-            using (var process = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryDirectory)) {
-               process.SetValue(key, value);
+            using (var subKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryDirectory)) {
+               subKey.SetValue(key, value);
             }
          }
          catch (Exception e) {
@@ -34,8 +34,8 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       public static string Import(string key, string registryDirectory, string defaultValue = "") {
          var toReturn = defaultValue;
          try {
-            using (RegistryKey process = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryDirectory)) {
-               toReturn = process.GetValue(key).ToString();
+            using (RegistryKey subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryDirectory)) {
+               toReturn = subKey.GetValue(key).ToString();
             }
          }
          catch (Exception e) {
@@ -50,8 +50,8 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       /// </summary>
       public static void Delete(string key, string registryDirectory) {
          try {
-            using (var process = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryDirectory)) {
-               process.DeleteValue(key);
+            using (var subKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryDirectory)) {
+               subKey.DeleteValue(key);
             }
          }
          catch (Exception e) {
@@ -68,12 +68,12 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
       /// </returns>
       public static bool Exists(string name) {
          try {
-            RegistryKey repo = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(name);
-            if (repo == null) {
+            RegistryKey subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(name);
+            if (subKey == null) {
                return false;
             }
 
-            repo.Close();
+            subKey.Close();
             return true;
          }
          catch (Exception e) {

@@ -69,14 +69,14 @@ namespace Telmeria.Sysatia.Sync.AI
 
         public void AddOperation(object sender, ChangeEventArgs e)
         {
-            Change ev = e.What;
-            HandleChange(ev.Action, ev.File.Size);
+            Change change = e.What;
+            HandleChange(change.Action, change.File.Size);
         }
 
         public void RemoveOperation(object sender, ChangeEventArgs e)
         {
-            Change ev = e.What;
-            HandleChange(ev.Action, -ev.File.Size, -1);
+            Change change = e.What;
+            HandleChange(change.Action, -change.File.Size, -1);
         }
 
         public void Clear()
