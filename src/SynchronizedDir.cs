@@ -85,7 +85,7 @@ namespace Telmeria.Sysatia.Sync
                 Model.Instance.AbortActivities();
                 if (!silent)
                     FlushFiles();
-                _localPath = value; ;
+                _localPath = value;
                 Model.Instance.PathController.RaiseSynchronizedDirChangedEvent(this, SynchronizedDirChangedEventArgs.EventKind.Changed, "LocalPath");
             }
         }

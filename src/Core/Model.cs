@@ -115,7 +115,7 @@ namespace Telmeria.Sysatia.Sync
             DirtyObjects = new DirtyObjectManager();
             PathController = new RootPathController();
 
-            this.SynchronizationStatusEvent += new EventHandler<SynchonizationStatusEventArgs>(Model_SynchronizationStatusEvent);
+            this.SynchronizationStatusEvent += Model_SynchronizationStatusEvent;
         }
 
         void Model_SynchronizationStatusEvent(object sender, SynchonizationStatusEventArgs e)
@@ -349,7 +349,7 @@ namespace Telmeria.Sysatia.Sync
             _hourlyTimer.Elapsed += _hourlyTimer_Elapsed;
             _hourlyTimer.Start();
 
-            Publication = new Publication(CurrentAccount, default(TimeSpan?));
+            Publication = new Publication(CurrentAccount, null);
             Publication.Start();
 
             RefreshQuota();

@@ -301,7 +301,7 @@ namespace Telmeria.Sysatia.Sync.AI
                 _byPath.Remove(path);
 
             if (!_processableChanges.Remove(ch) && !_unprocessableChanges.Remove(ch))
-                Log.Main.Info("Can't remove {0} on {1}.", ch.Action, (ch.File as IStorableObject).GetFullPath());
+                Log.Main.Info("Can't remove {0} on {1}.", ch.Action, ch.File.FullPath);
             else if (fireEvent)
                 RaiseChangeRemovedEvent(ch);
             return true;

@@ -441,7 +441,7 @@ namespace Telmeria.Sysatia.Sync.AI {
         if (changes.Any() && localFile != null)
           Model.Instance.DirtyObjects.MarkAsDirty(localFile);
         else
-          Model.Instance.DirtyObjects.ClearStatus(localFile ?? (IStorableObject)dbFile ?? remoteFile);
+          Model.Instance.DirtyObjects.ClearStatus(localFile ?? dbFile ?? remoteFile);
 
         if (_producer.PushChanges(changes))
           ++i;
@@ -460,7 +460,7 @@ namespace Telmeria.Sysatia.Sync.AI {
           IStorableObject src = null;
           if (remoteObjects.TryGetValue(change.File.Hash, out src) &&
             src.Size == change.File.Size &&
-            src.GetFullPath() != ((IStorableObject)change.File).GetFullPath())
+            src.GetFullPath() != change.File.FullPath)
           {
             Log.Main.Debug("Copy detected from " + src.GetFullPath() + " to " + change.File.FullPath);
             File remote = File.FromIStorableObject(src, true);

@@ -65,14 +65,13 @@ namespace Telmeria.Sysatia.Sync {
 
       public void Put(IContainer cont, string relativePath, DateTime lastModified, IHash hash) {
          try {
-            var dbh = Model.Instance.DBHandler;
             var cacheEntry = new T() {
                SyncId = Model.Instance.PathController.GetSynchronizedDirByName(cont.Name).Id.Value,
                RelativePath = relativePath,
                Hash = hash.Serialize(),
                LastModified = lastModified
             };
-            dbh.Insert(cacheEntry, replace: true);
+            Model.Instance.DBHandler.Insert(cacheEntry, replace: true);
          }
          catch (Exception e) {
             Utility.Log.Main.Error("Cannot store hash for {0}/{1}: {2}", cont.Name, relativePath, e);
@@ -81,8 +80,7 @@ namespace Telmeria.Sysatia.Sync {
 
       public void Delete(IContainer cont, string relativePath) {
          try {
-            var dbh = Model.Instance.DBHandler;
-            dbh.Delete<T>(Sql.Builder.Where("SyncId=@0 AND RelativePath=@1",
+            Model.Instance.DBHandler.Delete<T>(Sql.Builder.Where("SyncId=@0 AND RelativePath=@1",
                                                                      Model.Instance.PathController.GetSynchronizedDirByName(cont.Name).Id,
                                                                      relativePath));
          }
@@ -92,8 +90,7 @@ namespace Telmeria.Sysatia.Sync {
       }
 
       public void Clear() {
-         var dbh = Model.Instance.DBHandler;
-         dbh.Clean<T>();
+         Model.Instance.DBHandler.Clean<T>();
       }
    }
 }

@@ -120,7 +120,7 @@ namespace Telmeria.Sysatia.Sync.AI
 
             if (currentBytes != 0)
             {
-                Log.Main.Debug("Byte count for {0} shifted of {1} bytes.", c.File.FullPath, currentBytes.ToString());
+                Log.Main.Debug("Byte count for {0} shifted of {1} bytes.", c.File.FullPath, currentBytes);
             }
             return currentBytes;
         }

@@ -425,7 +425,6 @@ namespace Telmeria.Sysatia.Sync.AI
         {
             Log.Main.Info("Generate thumbnails : " + change.File.RelativePath + " (for " + change.File.LocalPath + ")");
             var success = true;
-            var directoryPath = RootPathController.SplitLastElement(change.File.RelativePath).Item1 + "/" + ".thumbnails.sysatia/";
             var originalPath = change.File.LocalPath;
             var thumbPaths = ThumbnailUtils.ThumbnailPaths(change.File.RelativePath);
             for (int i = 0; success && i < thumbPaths.Count; ++i)
@@ -503,7 +502,7 @@ namespace Telmeria.Sysatia.Sync.AI
             if (c.Status == Change.ChangeStatus.Done)
             {
                 Log.Main.Debug("Skip change {0} on {1} because it is marked as {2}.", c.Action, c.File.FullPath, c.Status);
-                return c.Status == Change.ChangeStatus.Done;
+                return true;
             }
 
             Model.Instance.RaiseSynchronizationStatusEvent(this, new SynchonizationStatusEventArgs(SynchonizationStatusEventArgs.eStatus.SynchronizationItemStart, c.File, 0, null));
