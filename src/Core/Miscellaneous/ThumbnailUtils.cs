@@ -45,7 +45,7 @@ namespace Telmeria.Sysatia.Sync.Miscellaneous {
 
       public static List<string> ThumbnailPaths(string relativePath) {
          var pathParts = RootPathController.SplitLastElement(relativePath);
-         var thumbsBase = RootPathController.Combine(pathParts.Item1, ".thumbnails.sysatia/" + pathParts.Item2);
+         var thumbsBase = RootPathController.Combine(pathParts.Item1, THUMBNAIL_DIR + "/" + pathParts.Item2);
          return new List<string> {thumbsBase + ".small.jpg", thumbsBase + ".medium.jpg", thumbsBase + ".large.jpg"};
       }
       /// <summary>
