@@ -161,6 +161,7 @@ namespace Telmeria.Sysatia.Sync
 		public IHash Hash { get; set; }
 
 		public SynchronizedDir Container { get; set; }
+		#endregion
 
 		//#############################################################################
 		// Methods
@@ -204,7 +205,6 @@ namespace Telmeria.Sysatia.Sync
 			double delta = info.LastWriteTimeUtc.Subtract(LastModifiedDate).TotalSeconds;
 			return !this.Folder && (Hash == null || this.Size != info.Length || Math.Abs(delta) > 1.0); // Mono has milliseconds accuracy
 		}
+		#endregion
 	}
 }
-#endregion
-#endregion
