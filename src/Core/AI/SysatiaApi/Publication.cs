@@ -123,13 +123,13 @@ namespace Telmeria.Sysatia.Sync.AI
 
         public void Stop()
         {
-            if (_publishedFiles != null)
-            {
-                _publishedFiles = new Dictionary<string, IPublishUrl>();
-            }
-
             lock (_lockable)
             {
+                if (_publishedFiles != null)
+                {
+                    _publishedFiles = new Dictionary<string, IPublishUrl>();
+                }
+
                 _stopped = true;
                 _timer.Stop();
             }
